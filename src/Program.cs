@@ -122,7 +122,7 @@ namespace SyraVia
                 }
                 catch(Exception e)
                 {
-                    Global.AddError((int)Global.SeverityLevel.SEVERITY_CRITICAL, "AxDiag encountered the following error: \"{0}\"", new object[]{e.Message} );
+                    Global.AddError(Global.SEVERITY_CRITICAL_ERROR, "AxDiag encountered the following error: \"{0}\"", new object[]{e.Message} );
                     result = 2;
                 }
                 // Warnings are shown and global state is cleaned up even after a failure; a
@@ -278,14 +278,14 @@ namespace SyraVia
             string version = theVersion;
             if(Global.SupportsInstall == false)
             {
-                Global.AddError("Unable to install", "", (int)(Global.SeverityLevel.SEVERITY_ERROR),
+                Global.AddError("Unable to install", "", Global.SEVERITY_ERROR,
                     "Installation is not supported on this computer.");
                 return 2;
             }
             Package package = Catalogue.GetPackage(thePackage);
             if (package == null)
             {
-                Global.AddError("Installation Error", "", (int)(Global.SeverityLevel.SEVERITY_ERROR),
+                Global.AddError("Installation Error", "", Global.SEVERITY_ERROR,
                     "Couldn't find package {0}", thePackage);
                 return 2;
             }
