@@ -1,0 +1,151 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace SyraVia.Tests
+{
+    /// <summary>
+    /// A machine of the test's own: a home folder (Program Files and HKCU) and a registry folder
+    /// (HKLM, HKCR and HKEY_USERS), in which programs run through stubs/windows-host.sh as a user
+    /// runs them. Its folders are removed when it is disposed.
+    /// </summary>
+    public sealed class Machine : IDisposable
+    {
+        public static readonly string RepositoryRoot = FindRepositoryRoot();
+        private static readonly string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
+        public static readonly string Exe = Path.Combine(RepositoryRoot, "src", "bin", configuration, "net48", "TorsaLix.exe");
+        public static readonly string TestsExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TorsaLix.Tests.exe");
+
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "torsalix-" + Guid.NewGuid().ToString("N"));
+        public string Output = "";
+
+        public Machine()
+        {
+            Directory.CreateDirectory(Home);
+            Directory.CreateDirectory(Registry);
+        }
+
+        public string Home
+        {
+            get { return Path.Combine(Root, "home"); }
+        }
+
+        public string Registry
+        {
+            get { return Path.Combine(Root, "registry"); }
+        }
+
+        /// <summary>
+        /// The file to which the COM server that CompileServer builds writes what it did.
+        /// </summary>
+        public string ServerLog
+        {
+            get { return Path.Combine(Root, "server.log"); }
+        }
+
+        /// <summary>
+        /// Runs TorsaLix.exe -nd with the arguments and returns its exit code; Output holds what
+        /// it printed.
+        /// </summary>
+        public int Run(params string[] theArguments)
+        {
+            string[] arguments = new string[theArguments.Length + 3];
+            arguments[0] = "mono";
+            arguments[1] = Exe;
+            arguments[2] = "-nd";
+            theArguments.CopyTo(arguments, 3);
+            return Start(arguments);
+        }
+
+        /// <summary>
+        /// Runs a test step, a static method of this assembly, in a process of its own on this
+        /// machine, and fails with what it printed where the step fails.
+        /// </summary>
+        public void InChild(Action<string[]> theStep, params string[] theArguments)
+        {
+            string[] arguments = new string[theArguments.Length + 4];
+            arguments[0] = "mono";
+            arguments[1] = TestsExe;
+            arguments[2] = theStep.Method.DeclaringType.FullName;
+            arguments[3] = theStep.Method.Name;
+            theArguments.CopyTo(arguments, 4);
+            Assert.True(Start(arguments) == 0, Output);
+        }
+
+        /// <summary>
+        /// Builds a COM server at thePath: a shared library whose DllRegisterServer and
+        /// DllUnregisterServer write the verb and their own path to ServerLog.
+        /// </summary>
+        public static void CompileServer(string thePath)
+        {
+            string source = thePath + ".c";
+            Directory.CreateDirectory(Path.GetDirectoryName(thePath));
+            File.WriteAllText(source,
+                "#define _GNU_SOURCE\n#include <dlfcn.h>\n#include <stdio.h>\n#include <stdlib.h>\n" +
+                "static int note(const char *theVerb) {\n" +
+                "  Dl_info info; FILE *log = fopen(getenv(\"COM_SERVER_LOG\"), \"a\");\n" +
+                "  if (log == NULL || !dladdr((void *)note, &info)) return 1;\n" +
+                "  fprintf(log, \"%s %s\\n\", theVerb, info.dli_fname); fclose(log); return 0;\n}\n" +
+                "int DllRegisterServer(void) { return note(\"register\"); }\n" +
+                "int DllUnregisterServer(void) { return note(\"unregister\"); }\n");
+            Process gcc = Process.Start("gcc", "-shared -fPIC -o " + Quote(thePath) + " " + Quote(source));
+            gcc.WaitForExit();
+            File.Delete(source);
+            Assert.Equal(0, gcc.ExitCode);
+        }
+
+        public string[] ServerCalls
+        {
+            get { return File.Exists(ServerLog) ? File.ReadAllLines(ServerLog) : new string[0]; }
+        }
+
+        private int Start(string[] theArguments)
+        {
+            StringBuilder arguments = new StringBuilder(Quote(Path.Combine(RepositoryRoot, "stubs", "windows-host.sh")));
+            foreach (string argument in theArguments)
+            {
+                arguments.Append(' ').Append(Quote(argument));
+            }
+            ProcessStartInfo info = new ProcessStartInfo("bash", arguments.ToString());
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            info.EnvironmentVariables["HOME"] = Home;
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
+            info.EnvironmentVariables["COM_SERVER_LOG"] = ServerLog;
+            using (Process process = Process.Start(info))
+            {
+                var output = process.StandardOutput.ReadToEndAsync();
+                var error = process.StandardError.ReadToEndAsync();
+                if (!process.WaitForExit(180000))
+                {
+                    process.Kill();
+                }
+                Output = output.Result + error.Result;
+                return process.ExitCode;
+            }
+        }
+
+        private static string Quote(string theArgument)
+        {
+            return "\"" + theArgument.Replace("\"", "\\\"") + "\"";
+        }
+
+        private static string FindRepositoryRoot()
+        {
+            DirectoryInfo folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(folder.FullName, "stubs", "windows-host.sh")))
+            {
+                folder = folder.Parent;
+            }
+            return folder.FullName;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Root, true);
+        }
+    }
+}
