@@ -13,7 +13,7 @@ namespace SyraVia.Tests
     /// </summary>
     public class CommandLineTests
     {
-        private const string PackageName = "Media Control SDK";
+        internal const string PackageName = "Media Control SDK";
         private const string OtherUser = "s-1-5-21-other";
 
         [Fact]

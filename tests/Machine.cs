@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SyraVia.Tests
@@ -20,6 +22,8 @@ namespace SyraVia.Tests
 
         public readonly string Root = Path.Combine(Path.GetTempPath(), "torsalix-" + Guid.NewGuid().ToString("N"));
         public string Output = "";
+        private Dictionary<Process, Task<string>> outputs = new Dictionary<Process, Task<string>>();
+        private Dictionary<Process, Task<string>> errors = new Dictionary<Process, Task<string>>();
 
         public Machine()
         {
@@ -56,7 +60,7 @@ namespace SyraVia.Tests
             arguments[1] = Exe;
             arguments[2] = "-nd";
             theArguments.CopyTo(arguments, 3);
-            return Start(arguments);
+            return Wait(Start(arguments));
         }
 
         /// <summary>
@@ -65,13 +69,26 @@ namespace SyraVia.Tests
         /// </summary>
         public void InChild(Action<string[]> theStep, params string[] theArguments)
         {
+            Finish(StartChild(theStep, theArguments));
+        }
+
+        /// <summary>
+        /// Starts a test step as InChild does, without waiting for it: Finish waits.
+        /// </summary>
+        public Process StartChild(Action<string[]> theStep, params string[] theArguments)
+        {
             string[] arguments = new string[theArguments.Length + 4];
             arguments[0] = "mono";
             arguments[1] = TestsExe;
             arguments[2] = theStep.Method.DeclaringType.FullName;
             arguments[3] = theStep.Method.Name;
             theArguments.CopyTo(arguments, 4);
-            Assert.True(Start(arguments) == 0, Output);
+            return Start(arguments);
+        }
+
+        public void Finish(Process theStep)
+        {
+            Assert.True(Wait(theStep) == 0, Output);
         }
 
         /// <summary>
@@ -101,7 +118,7 @@ namespace SyraVia.Tests
             get { return File.Exists(ServerLog) ? File.ReadAllLines(ServerLog) : new string[0]; }
         }
 
-        private int Start(string[] theArguments)
+        private Process Start(string[] theArguments)
         {
             StringBuilder arguments = new StringBuilder(Quote(Path.Combine(RepositoryRoot, "stubs", "windows-host.sh")));
             foreach (string argument in theArguments)
@@ -115,17 +132,25 @@ namespace SyraVia.Tests
             info.EnvironmentVariables["HOME"] = Home;
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
             info.EnvironmentVariables["COM_SERVER_LOG"] = ServerLog;
-            using (Process process = Process.Start(info))
+            Process process = Process.Start(info);
+            outputs[process] = process.StandardOutput.ReadToEndAsync();
+            errors[process] = process.StandardError.ReadToEndAsync();
+            return process;
+        }
+
+        /// <summary>
+        /// Waits for the process, at most three minutes, and returns its exit code; Output holds
+        /// what it printed.
+        /// </summary>
+        private int Wait(Process theProcess)
+        {
+            if (!theProcess.WaitForExit(180000))
             {
-                var output = process.StandardOutput.ReadToEndAsync();
-                var error = process.StandardError.ReadToEndAsync();
-                if (!process.WaitForExit(180000))
-                {
-                    process.Kill();
-                }
-                Output = output.Result + error.Result;
-                return process.ExitCode;
+                theProcess.Kill();
+                theProcess.WaitForExit();
             }
+            Output = outputs[theProcess].Result + errors[theProcess].Result;
+            return theProcess.ExitCode;
         }
 
         private static string Quote(string theArgument)
