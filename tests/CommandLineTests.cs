@@ -61,7 +61,7 @@ namespace SyraVia.Tests
                 Machine.CompileServer(server);
                 Assert.Equal(0, machine.Run("r", server));
                 Assert.Equal(0, machine.Run("u", server));
-                Assert.Equal(new string[] { "register " + server, "unregister " + server }, machine.ServerCalls);
+                Assert.Equal(new string[] { "register " + server, "unregister " + server }, machine.LogLines);
 
                 Assert.Equal(255, machine.Run("r", Path.Combine(machine.Root, "missing.dll")));
             }
@@ -186,7 +186,7 @@ namespace SyraVia.Tests
         {
             Unit main = TestPackage.Units[0];
             Assert.Equal(File.ReadAllBytes(VersionedFile), File.ReadAllBytes(main.IntendedPath));
-            Assert.Contains("register " + TestPackage.Units[1].IntendedPath, File.ReadAllLines(Environment.GetEnvironmentVariable("COM_SERVER_LOG")));
+            Assert.Contains("register " + TestPackage.Units[1].IntendedPath, File.ReadAllLines(Environment.GetEnvironmentVariable("TEST_LOG")));
         }
 
         /// <summary>
@@ -239,7 +239,7 @@ namespace SyraVia.Tests
             }
             Assert.Null(Registry.CurrentUser.OpenSubKey(TestPackage.RegistryEntries[3].Path));
             Assert.Null(Registry.LocalMachine.OpenSubKey(TestPackage.LogFiles[0].Path));
-            Assert.Contains("unregister " + TestPackage.Units[1].IntendedPath, File.ReadAllLines(Environment.GetEnvironmentVariable("COM_SERVER_LOG")));
+            Assert.Contains("unregister " + TestPackage.Units[1].IntendedPath, File.ReadAllLines(Environment.GetEnvironmentVariable("TEST_LOG")));
         }
     }
 }

@@ -42,11 +42,12 @@ namespace SyraVia.Tests
         }
 
         /// <summary>
-        /// The file to which the COM server that CompileServer builds writes what it did.
+        /// The file to which the programs that CompileServer and CompileInstaller build write what
+        /// they did.
         /// </summary>
-        public string ServerLog
+        public string Log
         {
-            get { return Path.Combine(Root, "server.log"); }
+            get { return Path.Combine(Root, "test.log"); }
         }
 
         /// <summary>
@@ -55,12 +56,17 @@ namespace SyraVia.Tests
         /// </summary>
         public int Run(params string[] theArguments)
         {
+            return Wait(StartExe(theArguments));
+        }
+
+        private Process StartExe(string[] theArguments)
+        {
             string[] arguments = new string[theArguments.Length + 3];
             arguments[0] = "mono";
             arguments[1] = Exe;
             arguments[2] = "-nd";
             theArguments.CopyTo(arguments, 3);
-            return Wait(Start(arguments));
+            return Start(arguments);
         }
 
         /// <summary>
@@ -93,7 +99,7 @@ namespace SyraVia.Tests
 
         /// <summary>
         /// Builds a COM server at thePath: a shared library whose DllRegisterServer and
-        /// DllUnregisterServer write the verb and their own path to ServerLog.
+        /// DllUnregisterServer write the verb and their own path to Log.
         /// </summary>
         public static void CompileServer(string thePath)
         {
@@ -102,7 +108,7 @@ namespace SyraVia.Tests
             File.WriteAllText(source,
                 "#define _GNU_SOURCE\n#include <dlfcn.h>\n#include <stdio.h>\n#include <stdlib.h>\n" +
                 "static int note(const char *theVerb) {\n" +
-                "  Dl_info info; FILE *log = fopen(getenv(\"COM_SERVER_LOG\"), \"a\");\n" +
+                "  Dl_info info; FILE *log = fopen(getenv(\"TEST_LOG\"), \"a\");\n" +
                 "  if (log == NULL || !dladdr((void *)note, &info)) return 1;\n" +
                 "  fprintf(log, \"%s %s\\n\", theVerb, info.dli_fname); fclose(log); return 0;\n}\n" +
                 "int DllRegisterServer(void) { return note(\"register\"); }\n" +
@@ -113,9 +119,55 @@ namespace SyraVia.Tests
             Assert.Equal(0, gcc.ExitCode);
         }
 
-        public string[] ServerCalls
+        /// <summary>
+        /// Builds an installer at thePath: a .NET program that writes "ran" and its arguments to
+        /// Log.
+        /// </summary>
+        public static void CompileInstaller(string thePath)
         {
-            get { return File.Exists(ServerLog) ? File.ReadAllLines(ServerLog) : new string[0]; }
+            string source = thePath + ".cs";
+            Directory.CreateDirectory(Path.GetDirectoryName(thePath));
+            File.WriteAllText(source, "class Installer { static void Main(string[] args) { System.IO.File.AppendAllText(" +
+                "System.Environment.GetEnvironmentVariable(\"TEST_LOG\"), \"ran \" + string.Join(\" \", args) + \"\\n\"); } }");
+            Process mcs = Process.Start("mcs", "-out:" + Quote(thePath) + " " + Quote(source));
+            mcs.WaitForExit();
+            File.Delete(source);
+            Assert.Equal(0, mcs.ExitCode);
+        }
+
+        public string[] LogLines
+        {
+            get { return File.Exists(Log) ? File.ReadAllLines(Log) : new string[0]; }
+        }
+
+        /// <summary>
+        /// Runs TorsaLix.exe -nd as Run does, and closes the message box titled theTitle when it
+        /// shows; shown tells whether it did.
+        /// </summary>
+        public int RunAnswering(string theTitle, out bool shown, params string[] theArguments)
+        {
+            Process process = StartExe(theArguments);
+            shown = false;
+            while (!process.WaitForExit(200))
+            {
+                Process search = XDoTool("search --name \"^" + theTitle + "$\"");
+                foreach (string window in search.StandardOutput.ReadToEnd().Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    XDoTool("key --window " + window + " Return").WaitForExit();
+                    shown = true;
+                }
+                search.WaitForExit();
+            }
+            return Wait(process);
+        }
+
+        private static Process XDoTool(string theArguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("xdotool", theArguments);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            return Process.Start(info);
         }
 
         private Process Start(string[] theArguments)
@@ -131,7 +183,7 @@ namespace SyraVia.Tests
             info.RedirectStandardError = true;
             info.EnvironmentVariables["HOME"] = Home;
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
-            info.EnvironmentVariables["COM_SERVER_LOG"] = ServerLog;
+            info.EnvironmentVariables["TEST_LOG"] = Log;
             Process process = Process.Start(info);
             outputs[process] = process.StandardOutput.ReadToEndAsync();
             errors[process] = process.StandardError.ReadToEndAsync();

@@ -1,0 +1,105 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace SyraVia.Tests
+{
+    /// <summary>
+    /// install against the release share, which the folders /builds.example/releases and
+    /// /buildserver.example/packages stand in for: MONO_IOMAP=all maps the share's names to them.
+    /// Each test makes them, and removes them afterwards.
+    /// </summary>
+    public class InstallTests : IDisposable
+    {
+        private const string Releases = "/builds.example/releases";
+        private const string Packages = "/buildserver.example/packages";
+
+        private Machine machine = new Machine();
+
+        public InstallTests()
+        {
+            Directory.CreateDirectory(Releases);
+            Directory.CreateDirectory(Packages);
+        }
+
+        public void Dispose()
+        {
+            machine.Dispose();
+            Directory.Delete("/builds.example", true);
+            Directory.Delete("/buildserver.example", true);
+        }
+
+        [Fact]
+        public void InstallRunsTheInstallerOnTheShare()
+        {
+            machine.InChild(MakeShareInstaller);
+            Assert.Equal(0, machine.Run("install", "camera station", "3.1.5"));
+            Assert.Equal(new string[] { "ran " }, machine.LogLines);
+        }
+
+        [Fact]
+        public void InstallUnpacksACabAndRunsItsSetup()
+        {
+            machine.InChild(MakeShareCab, machine.Root);
+            Assert.Equal(0, machine.Run("install", "amc", "5.4.5.0-2"));
+            Assert.Equal(new string[] { "ran install filesatexe setup.inf" }, machine.LogLines);
+        }
+
+        [Fact]
+        public void AVersionNotOnTheShareFails()
+        {
+            bool shown;
+            machine.InChild(MakeShareInstaller);
+            Assert.Equal(2, machine.RunAnswering("Installation failed", out shown, "install", "camera station", "3.1.6"));
+            Assert.True(shown);
+            Assert.Empty(machine.LogLines);
+        }
+
+        [Fact]
+        public void InstallIsOfferedAndDoneOnlyWhereTheShareIs()
+        {
+            bool shown;
+            Assert.Equal(0, machine.Run("help"));
+            Assert.Contains("install <package> <version>", machine.Output);
+
+            Directory.Delete("/builds.example/releases");
+            Assert.Equal(0, machine.Run("help"));
+            Assert.DoesNotContain("install", machine.Output);
+            Assert.Equal(2, machine.RunAnswering("Unable to install", out shown, "install", "camera station", "3.1.5"));
+            Assert.True(shown);
+        }
+
+        /// <summary>
+        /// The file on the share for the package and version, in the catalogue's own format.
+        /// </summary>
+        private static string SharePath(string thePackage, Version theVersion, int theBuild)
+        {
+            string path = Catalogue.GetPackage(thePackage).GetCabPath(0, theVersion, theBuild);
+            return Path.Combine(Packages, path.Replace('\\', '/'));
+        }
+
+        internal static void MakeShareInstaller(string[] args)
+        {
+            string installer = SharePath("camera station", new Version(3, 1, 5), 0);
+            // The minor and build numbers are aligned to widths 2 and 3.
+            Assert.Contains("/3_ 1_  5/", installer);
+            Machine.CompileInstaller(installer);
+        }
+
+        internal static void MakeShareCab(string[] args)
+        {
+            string folder = Path.Combine(args[0], "cab");
+            Machine.CompileInstaller(Path.Combine(folder, "setup.exe"));
+            File.WriteAllText(Path.Combine(folder, "setup.inf"), "[Version]\r\n");
+            string cab = SharePath("amc", new Version(5, 4, 5, 0), 2);
+            Directory.CreateDirectory(Path.GetDirectoryName(cab));
+            ProcessStartInfo info = new ProcessStartInfo("gcab", "-c \"" + cab + "\" setup.exe setup.inf");
+            info.UseShellExecute = false;
+            info.WorkingDirectory = folder;
+            Process gcab = Process.Start(info);
+            gcab.WaitForExit();
+            Assert.Equal(0, gcab.ExitCode);
+        }
+    }
+}
