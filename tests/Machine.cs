@@ -61,12 +61,7 @@ namespace SyraVia.Tests
 
         private Process StartExe(string[] theArguments)
         {
-            string[] arguments = new string[theArguments.Length + 3];
-            arguments[0] = "mono";
-            arguments[1] = Exe;
-            arguments[2] = "-nd";
-            theArguments.CopyTo(arguments, 3);
-            return Start(arguments);
+            return StartMono(new string[] { Exe, "-nd" }, theArguments);
         }
 
         /// <summary>
@@ -83,13 +78,7 @@ namespace SyraVia.Tests
         /// </summary>
         public Process StartChild(Action<string[]> theStep, params string[] theArguments)
         {
-            string[] arguments = new string[theArguments.Length + 4];
-            arguments[0] = "mono";
-            arguments[1] = TestsExe;
-            arguments[2] = theStep.Method.DeclaringType.FullName;
-            arguments[3] = theStep.Method.Name;
-            theArguments.CopyTo(arguments, 4);
-            return Start(arguments);
+            return StartMono(new string[] { TestsExe, theStep.Method.DeclaringType.FullName, theStep.Method.Name }, theArguments);
         }
 
         public void Finish(Process theStep)
@@ -103,9 +92,7 @@ namespace SyraVia.Tests
         /// </summary>
         public static void CompileServer(string thePath)
         {
-            string source = thePath + ".c";
-            Directory.CreateDirectory(Path.GetDirectoryName(thePath));
-            File.WriteAllText(source,
+            Compile(thePath, ".c", "gcc", "-shared -fPIC -o ",
                 "#define _GNU_SOURCE\n#include <dlfcn.h>\n#include <stdio.h>\n#include <stdlib.h>\n" +
                 "static int note(const char *theVerb) {\n" +
                 "  Dl_info info; FILE *log = fopen(getenv(\"TEST_LOG\"), \"a\");\n" +
@@ -113,10 +100,6 @@ namespace SyraVia.Tests
                 "  fprintf(log, \"%s %s\\n\", theVerb, info.dli_fname); fclose(log); return 0;\n}\n" +
                 "int DllRegisterServer(void) { return note(\"register\"); }\n" +
                 "int DllUnregisterServer(void) { return note(\"unregister\"); }\n");
-            Process gcc = Process.Start("gcc", "-shared -fPIC -o " + Quote(thePath) + " " + Quote(source));
-            gcc.WaitForExit();
-            File.Delete(source);
-            Assert.Equal(0, gcc.ExitCode);
         }
 
         /// <summary>
@@ -125,14 +108,20 @@ namespace SyraVia.Tests
         /// </summary>
         public static void CompileInstaller(string thePath)
         {
-            string source = thePath + ".cs";
-            Directory.CreateDirectory(Path.GetDirectoryName(thePath));
-            File.WriteAllText(source, "class Installer { static void Main(string[] args) { System.IO.File.AppendAllText(" +
+            Compile(thePath, ".cs", "mcs", "-out:",
+                "class Installer { static void Main(string[] args) { System.IO.File.AppendAllText(" +
                 "System.Environment.GetEnvironmentVariable(\"TEST_LOG\"), \"ran \" + string.Join(\" \", args) + \"\\n\"); } }");
-            Process mcs = Process.Start("mcs", "-out:" + Quote(thePath) + " " + Quote(source));
-            mcs.WaitForExit();
+        }
+
+        private static void Compile(string thePath, string theExtension, string theCompiler, string theOutputOption, string theSource)
+        {
+            string source = thePath + theExtension;
+            Directory.CreateDirectory(Path.GetDirectoryName(thePath));
+            File.WriteAllText(source, theSource);
+            Process compiler = Process.Start(theCompiler, theOutputOption + Quote(thePath) + " " + Quote(source));
+            compiler.WaitForExit();
             File.Delete(source);
-            Assert.Equal(0, mcs.ExitCode);
+            Assert.Equal(0, compiler.ExitCode);
         }
 
         public string[] LogLines
@@ -170,7 +159,15 @@ namespace SyraVia.Tests
             return Process.Start(info);
         }
 
-        private Process Start(string[] theArguments)
+        private Process StartMono(string[] theProgram, string[] theArguments)
+        {
+            List<string> arguments = new List<string>(new string[] { "mono" });
+            arguments.AddRange(theProgram);
+            arguments.AddRange(theArguments);
+            return Start(arguments);
+        }
+
+        private Process Start(List<string> theArguments)
         {
             StringBuilder arguments = new StringBuilder(Quote(Path.Combine(RepositoryRoot, "stubs", "windows-host.sh")));
             foreach (string argument in theArguments)
