@@ -63,10 +63,10 @@ namespace SyraVia
             split.Panel2.Controls.Add(reportBox);
 
             ToolStrip tools = new ToolStrip();
-            tools.Items.Add(new ToolStripButton("Open...", null, delegate { OpenReport(); }));
+            tools.Items.Add(new ToolStripButton("Open...", null, delegate { ChooseReport(); }));
             saveButton = new ToolStripButton("Save diagnostics...", null, delegate { SaveDiagnostics(); });
             tools.Items.Add(saveButton);
-            tools.Items.Add(new ToolStripButton("Save all diagnostics...", null, delegate { SaveAllDiagnostics(); }));
+            tools.Items.Add(new ToolStripButton("Save all diagnostics...", null, delegate { SaveAll(); }));
             tools.Items.Add(new ToolStripSeparator());
             repairButton = AddAction(tools, "Repair", delegate(Package p) { p.Repair(); });
             defaultsButton = AddAction(tools, "Defaults", delegate(Package p) { p.SetDefaults(false); });
@@ -178,7 +178,7 @@ namespace SyraVia
             saveButton.Enabled = package != null;
         }
 
-        private void OpenReport()
+        private void ChooseReport()
         {
             OpenFileDialog dialog = new OpenFileDialog();
             dialog.Filter = FileFilter;
@@ -227,7 +227,7 @@ namespace SyraVia
             Global.DisplayErrors(true);
         }
 
-        private void SaveAllDiagnostics()
+        private void SaveAll()
         {
             string file = AskForFile("All.axdiag");
             if (file != null && !SaveAllDiagnostics(file, true))
