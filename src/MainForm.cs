@@ -219,18 +219,21 @@ namespace SyraVia
         private void SaveDiagnostics()
         {
             Package package = SelectedPackage;
-            string file = AskForFile(package.Name.Replace(' ', '_') + ".axdiag");
-            if (file != null && !AxisDiagnostics.FromPackage(package).ToFile(file))
-            {
-                Global.AddError(Global.SEVERITY_ERROR, "Unable to write {0}.", file);
-            }
-            Global.DisplayErrors(true);
+            Save(package.Name.Replace(' ', '_') + ".axdiag", AxisDiagnostics.FromPackage(package).ToFile);
         }
 
         private void SaveAll()
         {
-            string file = AskForFile("All.axdiag");
-            if (file != null && !SaveAllDiagnostics(file, true))
+            Save("All.axdiag", delegate(string theFile) { return SaveAllDiagnostics(theFile, true); });
+        }
+
+        /// <summary>
+        /// Asks for the file, theName suggested, and writes it with theWrite; says where it can't.
+        /// </summary>
+        private void Save(string theName, Func<string, bool> theWrite)
+        {
+            string file = AskForFile(theName);
+            if (file != null && !theWrite(file))
             {
                 Global.AddError(Global.SEVERITY_ERROR, "Unable to write {0}.", file);
             }
@@ -257,17 +260,25 @@ namespace SyraVia
 
         private void OnDragEnter(object sender, DragEventArgs e)
         {
-            string[] files = e.Data.GetData(DataFormats.FileDrop) as string[];
-            e.Effect = files != null && files.Length > 0 && AxisDiagnostics.CheckFile(files[0]) ? DragDropEffects.Copy : DragDropEffects.None;
+            e.Effect = DroppedReport(e) != null ? DragDropEffects.Copy : DragDropEffects.None;
         }
 
         private void OnDragDrop(object sender, DragEventArgs e)
         {
-            string[] files = e.Data.GetData(DataFormats.FileDrop) as string[];
-            if (files != null && files.Length > 0 && AxisDiagnostics.CheckFile(files[0]))
+            string file = DroppedReport(e);
+            if (file != null)
             {
-                OpenReport(files[0]);
+                OpenReport(file);
             }
+        }
+
+        /// <summary>
+        /// The first file dropped, where AxisDiagnostics.CheckFile accepts it; else null.
+        /// </summary>
+        private static string DroppedReport(DragEventArgs e)
+        {
+            string[] files = e.Data.GetData(DataFormats.FileDrop) as string[];
+            return files != null && files.Length > 0 && AxisDiagnostics.CheckFile(files[0]) ? files[0] : null;
         }
 
         /// <summary>
