@@ -175,6 +175,10 @@ namespace SyraVia{
 					srcstr += AddCitationMarks(f.FullName) + " ";
 				}
 			}
+			// Given no files, 7-Zip would pack the working folder.
+			if (srcstr.Length == 0) {
+				return false;
+			}
 			string destination = AddCitationMarks(theDestination);
 
 			//make sure the directory to create the archive in exists
