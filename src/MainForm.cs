@@ -14,12 +14,14 @@ namespace SyraVia
     public class MainForm : Form
     {
         private const string FileFilter = "Diagnostics files (*.axdiag)|*.axdiag|All files (*.*)|*.*";
+        private const string ZipFilter = "Zip files (*.zip)|*.zip|All files (*.*)|*.*";
 
         private ListView packageList = new ListView();
         private ListView fileList = new ListView();
         private RichTextBox reportBox = new RichTextBox();
-        private ToolStripButton repairButton, defaultsButton, removeButton, loggingOnButton, loggingOffButton, copyButton, saveButton;
+        private ToolStripButton repairButton, defaultsButton, removeButton, loggingOnButton, loggingOffButton, copyButton, saveButton, applyButton, logsButton;
         private string fileToOpen;
+        private List<AxisDiagnostics> openedReport = new List<AxisDiagnostics>();
 
         public MainForm()
         {
@@ -74,6 +76,11 @@ namespace SyraVia
             loggingOnButton = AddAction(tools, "Logging on", delegate(Package p) { p.SetLogging(true); });
             loggingOffButton = AddAction(tools, "Logging off", delegate(Package p) { p.SetLogging(false); });
             copyButton = AddAction(tools, "Copy settings", delegate(Package p) { Clipboard.SetText(p.CollectDiagnostics()); });
+            applyButton = new ToolStripButton("Apply settings", null, delegate { ApplySettings(); });
+            tools.Items.Add(applyButton);
+            logsButton = new ToolStripButton("Save logs...", null, delegate { SaveLogs(); });
+            tools.Items.Add(logsButton);
+            tools.Items.Add(new ToolStripButton("Help", null, delegate { Help.ShowHelp(this, Global.HelpFile); }));
 
             Controls.Add(split);
             Controls.Add(tools);
@@ -176,6 +183,8 @@ namespace SyraVia
             loggingOffButton.Enabled = package != null && package.SupportsLogs;
             copyButton.Enabled = package != null && package.RegistryEntries.Count > 0;
             saveButton.Enabled = package != null;
+            logsButton.Enabled = package != null && package.SupportsLogs;
+            applyButton.Enabled = openedReport.Exists(block => block.Entries.Count > 0);
         }
 
         private void ChooseReport()
@@ -201,6 +210,7 @@ namespace SyraVia
             {
                 return;
             }
+            openedReport = blocks;
             foreach (Package package in Catalogue.Packages)
             {
                 package.InProcess = false;
@@ -219,20 +229,55 @@ namespace SyraVia
         private void SaveDiagnostics()
         {
             Package package = SelectedPackage;
-            Save(package.Name.Replace(' ', '_') + ".axdiag", AxisDiagnostics.FromPackage(package).ToFile);
+            Save(package.Name.Replace(' ', '_') + ".axdiag", FileFilter, AxisDiagnostics.FromPackage(package).ToFile);
         }
 
         private void SaveAll()
         {
-            Save("All.axdiag", delegate(string theFile) { return SaveAllDiagnostics(theFile, true); });
+            Save("All.axdiag", FileFilter, delegate(string theFile) { return SaveAllDiagnostics(theFile, true); });
         }
 
         /// <summary>
-        /// Asks for the file, theName suggested, and writes it with theWrite; says where it can't.
+        /// Packs the log files that the selected package names into a .zip archive.
         /// </summary>
-        private void Save(string theName, Func<string, bool> theWrite)
+        private void SaveLogs()
         {
-            string file = AskForFile(theName);
+            Package package = SelectedPackage;
+            List<FileInfo> logs = new List<FileInfo>();
+            for (int i = 0; i < package.LogFiles.Count; i++)
+            {
+                string log = package.GetLogFile(i);
+                if (log.Length > 0)
+                {
+                    logs.Add(new FileInfo(log));
+                }
+            }
+            Save(package.Name.Replace(' ', '_') + ".zip", ZipFilter, delegate(string theFile) { return Installer.Pack(logs.ToArray(), theFile); });
+        }
+
+        /// <summary>
+        /// Writes the settings of the report opened last to this machine's registry.
+        /// </summary>
+        private void ApplySettings()
+        {
+            foreach (AxisDiagnostics block in openedReport)
+            {
+                foreach (RegistryEntry entry in block.Entries)
+                {
+                    entry.SetValuesFromBuffer();
+                }
+            }
+            Global.DisplayErrors(true);
+            DrawPackages();
+        }
+
+        /// <summary>
+        /// Asks for the file, theName suggested and theFilter offered, and writes it with theWrite;
+        /// says where it can't.
+        /// </summary>
+        private void Save(string theName, string theFilter, Func<string, bool> theWrite)
+        {
+            string file = AskForFile(theName, theFilter);
             if (file != null && !theWrite(file))
             {
                 Global.AddError(Global.SEVERITY_ERROR, "Unable to write {0}.", file);
@@ -244,10 +289,10 @@ namespace SyraVia
         /// The file chosen to save to, starting in and remembering Global.FilePath; null where the
         /// user cancels.
         /// </summary>
-        private string AskForFile(string theName)
+        private string AskForFile(string theName, string theFilter)
         {
             SaveFileDialog dialog = new SaveFileDialog();
-            dialog.Filter = FileFilter;
+            dialog.Filter = theFilter;
             dialog.InitialDirectory = Global.FilePath;
             dialog.FileName = theName;
             if (dialog.ShowDialog(this) != DialogResult.OK)
