@@ -190,8 +190,9 @@ namespace SyraVia.Tests
         }
 
         /// <summary>
-        /// Settings for this user and for another one: a critical and a non-critical value in the
-        /// package's critical key, a non-critical key beneath it, and a log level.
+        /// Settings for this user and for another one: a critical and two non-critical values, a
+        /// string and a dword, in the package's critical key, a non-critical key beneath it, and a
+        /// log level.
         /// </summary>
         internal static void InstallSettings(string[] args)
         {
@@ -202,6 +203,7 @@ namespace SyraVia.Tests
                 RegistryKey key = hive.CreateSubKey(settings.Path);
                 key.SetValue("cpl_command", "control");
                 key.SetValue("snapshot_dir", "snapshots");
+                key.SetValue("net_timeout", 30);
                 hive.CreateSubKey(accessedServers.Path).SetValue("server", "camera");
             }
             TestPackage.SetLogLevel(0, 3);

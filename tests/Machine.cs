@@ -103,8 +103,8 @@ namespace SyraVia.Tests
         }
 
         /// <summary>
-        /// Builds an installer at thePath: a .NET program that writes "ran" and its arguments to
-        /// Log.
+        /// Builds an installer, or a help viewer, at thePath: a .NET program that writes "ran" and
+        /// its arguments to Log.
         /// </summary>
         public static void CompileInstaller(string thePath)
         {
@@ -136,8 +136,19 @@ namespace SyraVia.Tests
         public int RunAnswering(string theTitle, out bool shown, params string[] theArguments)
         {
             Process process = StartExe(theArguments);
-            shown = false;
-            while (!process.WaitForExit(200))
+            shown = Answer(process, theTitle);
+            return Wait(process);
+        }
+
+        /// <summary>
+        /// Until theProcess exits, or for three minutes at most, presses Return in each window
+        /// titled theTitle; tells whether one showed.
+        /// </summary>
+        public bool Answer(Process theProcess, string theTitle)
+        {
+            bool shown = false;
+            DateTime end = DateTime.Now.AddMinutes(3);
+            while (!theProcess.WaitForExit(200) && DateTime.Now < end)
             {
                 Process search = XDoTool("search --name \"^" + theTitle + "$\"");
                 foreach (string window in search.StandardOutput.ReadToEnd().Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
@@ -147,7 +158,7 @@ namespace SyraVia.Tests
                 }
                 search.WaitForExit();
             }
-            return Wait(process);
+            return shown;
         }
 
         private static Process XDoTool(string theArguments)
