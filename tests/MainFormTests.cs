@@ -240,12 +240,11 @@ namespace SyraVia.Tests
             Package package = Catalogue.GetPackage(CommandLineTests.PackageName);
             MainForm form = ShowWindow(null, package);
             Click(form, "Logging on");
-            List<string> names = new List<string>();
+            List<string> logs = new List<string>();
             for (int i = 0; i < package.LogFiles.Count; i++)
             {
-                string log = package.GetLogFile(i);
-                File.WriteAllText(log, "logged");
-                names.Add(log.Substring(log.LastIndexOf('\\') + 1));
+                logs.Add(package.GetLogFile(i));
+                File.WriteAllText(logs[i], "logged");
             }
             Click(form, "Save logs...");
             string archive = Path.Combine(args[0], package.Name.Replace(' ', '_') + ".zip");
@@ -253,14 +252,11 @@ namespace SyraVia.Tests
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             string listing = Process.Start(info).StandardOutput.ReadToEnd();
-            for (int i = 0; i < package.LogFiles.Count; i++)
+            logs.ForEach(File.Delete);
+            Assert.Equal(3, logs.Count);
+            foreach (string log in logs)
             {
-                File.Delete(package.GetLogFile(i));
-            }
-            Assert.Equal(3, names.Count);
-            foreach (string name in names)
-            {
-                Assert.Contains(" " + name + "\n", listing);
+                Assert.Contains(" " + log.Substring(log.LastIndexOf('\\') + 1) + "\n", listing);
             }
 
             // Without any of the files, nothing is packed: 7-Zip, given none, packs the folder.
