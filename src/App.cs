@@ -56,16 +56,21 @@ namespace SyraVia{
 			} else {
 				classesRoot = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("CLSID");
 			}
+			// A class that is no longer registered leaves no current file.
+			currentPath = null;
 			// Throws if the CLSID root key is missing, and an empty CLSID opens the all-zero key
 			// name.
 			Microsoft.Win32.RegistryKey key = classesRoot.OpenSubKey(CLSID.ToString("B"));
+			classesRoot.Close();
 			if (key != null) {
 				//get the path to the server
 				Microsoft.Win32.RegistryKey serverKey = key.OpenSubKey("InprocServer32");
+				key.Close();
 				if (serverKey != null) {
 					// The default value is the server path, and FileInfo normalizes it so it can
 					// match AllFiles keys.
 					System.IO.FileInfo dll = new System.IO.FileInfo((string)serverKey.GetValue(null));
+					serverKey.Close();
 					CurrentPath = dll.FullName;
 				}
 			}
@@ -121,6 +126,7 @@ namespace SyraVia{
 						count++;
 					}
 				}
+				compKey.Close();
 			}
 		}
 
@@ -153,20 +159,22 @@ namespace SyraVia{
 						}
 					}
 				}
+				compKey.Close();
 			}
 		}
 
 		public string[] IntendedStrings{
 			get{
-				// Throws KeyNotFoundException if the path was never added, e.g. while currentPath
-				// is null or empty.
+				// Throws KeyNotFoundException if the path was never added.
 				return AllFiles[intendedPath].Strings;
 			}
 		}
 
 		public string[] CurrentStrings{
 			get{
-				return AllFiles[currentPath].Strings;
+				// With no current file, the name is shown with no version or path.
+				UnitFile file = CurrentFile;
+				return (file != null ? file : new UnitFile(this, "", new Version(0, 0, 0, 0))).Strings;
 			}
 		}
 

@@ -24,7 +24,14 @@ namespace SyraVia
                 Version = new Version(versionInfo.FileVersion.Replace(", ", "."));
             }
             
-            RegisterAxDiag();
+            try
+            {
+                RegisterAxDiag();
+            }
+            catch (Exception)
+            {
+                // Without administrator rights the document type stays unregistered.
+            }
             if(args.Length > 0)
             {
                 try
@@ -342,7 +349,7 @@ namespace SyraVia
         /// <summary>
         /// Runs on every start, before any arguments are handled. It writes under
         /// HKEY_LOCAL_MACHINE, and opening keys for writing there needs administrator rights;
-        /// failures here are not caught by Main.
+        /// Main ignores its failures.
         /// </summary>
         private static void RegisterAxDiag()
         {
@@ -377,11 +384,18 @@ namespace SyraVia
             Microsoft.Win32.RegistryKey command = open.CreateSubKey("command");
             // Double-clicking a document runs this tool with "open" and the quoted file path,
             // which arrives in Main as the open option.
-            command.SetValue("", Application.ExecutablePath + " open \"%1\"");
+            command.SetValue("", "\"" + Application.ExecutablePath + "\" open \"%1\"");
 
             Microsoft.Win32.RegistryKey documentIcon = document.CreateSubKey("DefaultIcon");
             // The trailing ",-102" selects the icon resource with that ID inside the executable.
             documentIcon.SetValue("", Application.ExecutablePath + ",-102");
+
+            Microsoft.Win32.RegistryKey[] keys = { software, microsoft, windows, cversion, appPaths, axDiag,
+                classes, documentExt, document, shell, open, command, documentIcon };
+            foreach (Microsoft.Win32.RegistryKey key in keys)
+            {
+                key.Close();
+            }
         }
 
         public static void Output(string theFormat, params object[] args)

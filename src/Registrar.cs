@@ -145,6 +145,8 @@ namespace SyraVia
       aProcess.StartInfo.RedirectStandardError = true;
       aProcess.StartInfo.CreateNoWindow = true;
       aProcess.Start();
+      // The error output is read and dropped, so that a full pipe never blocks the child.
+      aProcess.BeginErrorReadLine();
       // Allows five seconds before killing the process. A process that had to be killed always
       // counts as a failure.
       aProcess.WaitForExit(5000);
@@ -168,6 +170,7 @@ namespace SyraVia
       catch (Exception)
       {
         anOK = false;
+        aProcess.Dispose();
       }
       return anOK;
     }
@@ -184,6 +187,7 @@ namespace SyraVia
       aProcess.StartInfo.RedirectStandardError = true;
       aProcess.StartInfo.CreateNoWindow = true;
       aProcess.Start();
+      aProcess.BeginErrorReadLine();
       aProcess.WaitForExit(5000);
       try
       {
@@ -203,6 +207,7 @@ namespace SyraVia
       catch (Exception)
       {
         anOK = false;
+        aProcess.Dispose();
       }
       return anOK;
     }

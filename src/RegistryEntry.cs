@@ -32,25 +32,25 @@ namespace SyraVia
             Setting = isSetting;
             // The hive is chosen from the prefix. Each Remove count is the prefix length including
             // its backslash, for example 18 for "HKEY_CURRENT_USER\".
-            if (theKey.StartsWith("HKEY_CURRENT_USER\\"))
+            if (keyPath.StartsWith("HKEY_CURRENT_USER\\"))
             {
                 Root = Registry.CurrentUser;
-                keyPath = theKey.Remove(0, 18);
+                keyPath = keyPath.Remove(0, 18);
             }
-            else if (theKey.StartsWith("HKEY_LOCAL_MACHINE\\"))
+            else if (keyPath.StartsWith("HKEY_LOCAL_MACHINE\\"))
             {
                 Root = Registry.LocalMachine;
-                keyPath = theKey.Remove(0, 19);
+                keyPath = keyPath.Remove(0, 19);
             }
-            else if (theKey.StartsWith("HKEY_CLASSES_ROOT\\"))
+            else if (keyPath.StartsWith("HKEY_CLASSES_ROOT\\"))
             {
                 Root = Registry.ClassesRoot;
-                keyPath = theKey.Remove(0, 18);
+                keyPath = keyPath.Remove(0, 18);
             }
-            else if (theKey.StartsWith("HKEY_USERS\\"))
+            else if (keyPath.StartsWith("HKEY_USERS\\"))
             {
-                Root = Registry.CurrentUser;
-                keyPath = theKey.Remove(0, 11);
+                Root = Registry.Users;
+                keyPath = keyPath.Remove(0, 11);
             }
             // Splits the key into its parent path and last segment, which the per-user delete
             // needs for DeleteSubKeyTree.
@@ -106,9 +106,11 @@ namespace SyraVia
                         if (theUserBase != null)
                         {
                             RegistryKey subkey = theUserBase.OpenSubKey(keyParent, true);
+                            theUserBase.Close();
                             if (subkey != null)
                             {
                                 subkey.DeleteSubKeyTree(keyName);
+                                subkey.Close();
                             }
                         }
                     }
@@ -182,6 +184,7 @@ namespace SyraVia
                 key = Root.CreateSubKey(keyPath);
             }
             key.SetValue(theValueName, theValue);
+            key.Close();
         }
 
         public void Set(string theValueName)
@@ -226,6 +229,7 @@ namespace SyraVia
             if (key != null)
             {
                 object value = key.GetValue(theValueName);
+                key.Close();
                 if (value != null)
                 {
                     return value;
@@ -236,8 +240,9 @@ namespace SyraVia
 
         /// <summary>
         /// Formats a value in .reg style. For example, a string keeps its backslashes doubled,
-        /// bytes 1 and 171 give hex:01,AB, and the int 16 gives dword:00000010. Returns "" when
-        /// there is no value. An empty array yields just the name and "=".
+        /// bytes 1 and 171 give hex:01,AB, the int 16 gives dword:00000010 and the long 16 gives
+        /// qword:0000000000000010. Returns "" when there is no value. An empty array yields just
+        /// the name and "=".
         /// </summary>
         public string GetValueString(string theValueName, object theDefaultValue, bool useBuffer)
         {
@@ -287,13 +292,18 @@ namespace SyraVia
                 if (sa.Length > 0)
                 {
                     builder.Append("multistring:");
-                    builder.Append(sa[0]);
+                    builder.Append(sa[0].Replace("\\", "\\\\"));
                     for (int i = 1; i < sa.Length; i++)
                     {
                         builder.Append(',');
                         builder.Append(sa[i].Replace("\\", "\\\\"));
                     }
                 }
+            }
+            else if (value is long)
+            {
+                builder.Append("qword:");
+                builder.Append(((long)value).ToString("X16"));
             }
             else
             {
@@ -372,7 +382,7 @@ namespace SyraVia
                 RegistryKey key = OpenKey(write);
                 if (key != null)
                 {
-                    keys.Add(OpenKey(write));
+                    keys.Add(key);
                 }
                 return keys;
             }
@@ -382,7 +392,7 @@ namespace SyraVia
                 RegistryKey theUserBase = null;
                 try
                 {
-                    theUserBase = Registry.Users.OpenSubKey(subKeyName);
+                    theUserBase = Registry.Users.OpenSubKey(subKeyName, write);
                     if (theUserBase != null)
                     {
                         RegistryKey subKey = theUserBase.OpenSubKey(keyPath, write);
@@ -421,7 +431,12 @@ namespace SyraVia
             get
             {
                 // For a current-user entry this is true if any loaded user has the key.
-                return OpenKeys(false).Count > 0;
+                List<RegistryKey> keys = OpenKeys(false);
+                foreach (RegistryKey key in keys)
+                {
+                    key.Close();
+                }
+                return keys.Count > 0;
             }
         }
 
@@ -531,7 +546,7 @@ namespace SyraVia
                                 {
                                     toBeAdded = value.Substring(substringStart, indexOfComa - substringStart);
                                 }
-                                data.Add(toBeAdded);
+                                data.Add(toBeAdded.Replace("\\\\", "\\"));
                                 substringStart = indexOfComa + 1;
                             }
                             entry.AddValue(valueName, true);
@@ -543,6 +558,11 @@ namespace SyraVia
                             entry.AddValue(valueName, true);
                             entry.SetBufferedValue(valueName, int.Parse(value, NumberStyles.AllowHexSpecifier));
 
+                        }
+                        else if (signature.Equals("=qword:"))
+                        {
+                            entry.AddValue(valueName, true);
+                            entry.SetBufferedValue(valueName, long.Parse(value, NumberStyles.AllowHexSpecifier));
                         }
                     }
                 }

@@ -27,6 +27,16 @@ namespace SyraVia.Tests
         }
 
         [Fact]
+        public void AUserWithoutAdministratorRightsStartsItToo()
+        {
+            using (Machine machine = new Machine())
+            {
+                Assert.True(machine.RunAsUser("help") == 0, machine.Output);
+                Assert.Contains("diagnoseall <filename>", machine.Output);
+            }
+        }
+
+        [Fact]
         public void DiagnoseWritesTheReportOfThePackage()
         {
             using (Machine machine = new Machine())

@@ -59,6 +59,25 @@ namespace SyraVia.Tests
             return Wait(StartExe(theArguments));
         }
 
+        /// <summary>
+        /// Runs a copy of TorsaLix.exe -nd as Run does, as the user nobody, who owns the home folder
+        /// but can't write the machine's registry, which stubs/windows-host.sh makes as root.
+        /// </summary>
+        public int RunAsUser(params string[] theArguments)
+        {
+            string folder = Path.Combine(Root, "app");
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Exe)))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            List<string> arguments = new List<string>(new string[] { "sh", "-c",
+                "chown -R nobody \"$HOME\" && exec setpriv --reuid=nobody --regid=nogroup --clear-groups \"$@\"", "sh",
+                "mono", Path.Combine(folder, Path.GetFileName(Exe)), "-nd" });
+            arguments.AddRange(theArguments);
+            return Wait(Start(arguments));
+        }
+
         private Process StartExe(string[] theArguments)
         {
             return StartMono(new string[] { Exe, "-nd" }, theArguments);

@@ -70,9 +70,11 @@ namespace SyraVia.Tests
             string clsid = Guid.NewGuid().ToString("B");
             File.WriteAllText(Path.Combine(args[0], "server.dll"), "");
             Registry.ClassesRoot.CreateSubKey(@"Wow6432Node\CLSID\" + clsid + @"\InprocServer32").SetValue("", Path.Combine(args[0], "present.dll"));
-            package.AddUnit("Server", "server.dll", clsid, false, false);
+            Unit server = package.AddUnit("Server", "server.dll", clsid, false, false);
+            Assert.Equal(new string[] { "Server", " - ", "" }, server.CurrentStrings);
             package.Analyze();
             Assert.Equal(Package.STATUS_PATH_INCORRECT, package.Status);
+            Assert.Equal(Path.Combine(args[0], "present.dll"), server.CurrentStrings[2]);
 
             package.AddUnit("Missing", "missing.dll", "", false, false);
             Assert.Equal(Package.STATUS_FILE_MISSING, package.Status);

@@ -1,4 +1,5 @@
 using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 namespace SyraVia.Tests
@@ -12,6 +13,27 @@ namespace SyraVia.Tests
             {
                 machine.InChild(CheckRoundTrip);
             }
+        }
+
+        [Fact]
+        public void AnEntryOpensTheKeyInTheHiveItNames()
+        {
+            using (Machine machine = new Machine())
+            {
+                machine.InChild(CheckHives);
+            }
+        }
+
+        internal static void CheckHives(string[] args)
+        {
+            // Forward slashes and a trailing backslash name the same key.
+            RegistryEntry entry = new RegistryEntry("HKEY_CURRENT_USER/Software/Tests/Settings\\", true, true);
+            Assert.Equal(@"Software\Tests\Settings", entry.Path);
+            entry.Set("level", 3);
+            Assert.Equal(3, Registry.CurrentUser.OpenSubKey(@"Software\Tests\Settings").GetValue("level"));
+
+            new RegistryEntry(@"HKEY_USERS\s-1-5-21-other\Software\Tests", true, true).Set("level", 4);
+            Assert.Equal(4, Registry.Users.OpenSubKey(@"s-1-5-21-other\Software\Tests").GetValue("level"));
         }
 
         internal static void CheckRoundTrip(string[] args)
