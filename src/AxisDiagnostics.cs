@@ -49,9 +49,10 @@ namespace SyraVia
     {
       try
       {
-        StreamWriter aWriter = new StreamWriter(theFileName);
-        aWriter.Write(ToString(true));
-        aWriter.Close();
+        using (StreamWriter aWriter = new StreamWriter(theFileName))
+        {
+          aWriter.Write(ToString(true));
+        }
       }
       catch (IOException)
       {
@@ -82,7 +83,7 @@ namespace SyraVia
       aBuilder.Append(Package.Name);
       aBuilder.Append("\r\n");
       aBuilder.Append("Version ");
-      aBuilder.Append(Package.CurrentVersion);
+      aBuilder.Append(PackageVersion);
       aBuilder.Append("\r\n");
       aBuilder.Append("--------------------------------------------------------------------------------\r\n");
       // Unit lines use the form "Name - version"; FromFile trims spaces and dashes after the unit
@@ -237,6 +238,7 @@ namespace SyraVia
         // MAX_HEADER_LENGTH characters.
         char[] anInputBuffer = new char[MAX_HEADER_LENGTH + 2];
         int aLength = aReader.ReadBlock(anInputBuffer, 0, MAX_HEADER_LENGTH + 2);
+        aReader.Close();
         string anInputString = new String(anInputBuffer, 0, aLength);
 
         // Reports written on Windows end lines with CRLF. A bare LF is accepted as a fallback.
@@ -253,11 +255,10 @@ namespace SyraVia
         string aLine = anInputString.Substring(0, anInd);
 
         Version aVersion;
-        if (aLine.StartsWith(HEADER_STRING))
+        // Everything after the header prefix has to parse as a Version; else the file has no
+        // valid header.
+        if (aLine.StartsWith(HEADER_STRING) && Version.TryParse(aLine.Substring(HEADER_STRING.Length), out aVersion))
         {
-          // Everything after the header prefix has to parse as a Version, or the constructor
-          // throws; that exception is not an IOException and is not caught here.
-          aVersion = new Version(aLine.Substring(HEADER_STRING.Length));
           return aVersion;
         }
       }
@@ -288,6 +289,7 @@ namespace SyraVia
         StreamReader aReader = new StreamReader(theFileName);
         char[] anInputBuffer = new char[MAX_HEADER_LENGTH + 2];
         int aLength = aReader.ReadBlock(anInputBuffer, 0, MAX_HEADER_LENGTH + 2);
+        aReader.Close();
         string anInputString = new String(anInputBuffer, 0, aLength);
 
         int anInd = anInputString.IndexOf("\r\n");
@@ -424,7 +426,7 @@ namespace SyraVia
           else if (aSection == 3)
           {
             // System info is copied into every block read so far as well as the current one. A
-            // duplicate key throws ArgumentException, which is not caught.
+            // block keeps a value it already holds, such as one from its own system info.
             foreach (AxisDiagnostics anAxDiag in aList)
             {
               AddSystemPropertyFromString(anAxDiag, aLine);
@@ -438,6 +440,7 @@ namespace SyraVia
             aLine = aLine.Trim();
           }
         }
+        aReader.Close();
       }
       catch (IOException)
       {
@@ -489,10 +492,11 @@ namespace SyraVia
     public static Dictionary<string, string> CollectSystemProperties(ProgressWindow theProgressWindow, bool ignoreFilters)
     {
       Dictionary<string, string> aDictionary = new Dictionary<string, string>();
+      Container aSystemContainer = null;
 
       try
       {
-        Container aSystemContainer = new Container(false);
+        aSystemContainer = new Container(false);
         int aCounter = 0;
 
         foreach (ContainerData aContainerData in aSystemContainer.Containers)
@@ -553,6 +557,10 @@ namespace SyraVia
       }
       catch (Exception anEx)
       {
+        if (aSystemContainer != null)
+        {
+          aSystemContainer.Dispose();
+        }
         Global.AddError(2, "Failed to collect system information: {0}", anEx.Message);
       }
 
@@ -634,9 +642,9 @@ namespace SyraVia
       }
       string aProp = aLine.Substring(0, anInd).Trim();
       string aValue = aLine.Substring(anInd + 1).Trim();
-      if (aProp.Length > 0)
+      // A repeated property keeps its first value.
+      if (aProp.Length > 0 && !aDiagnostics.SystemInfo.ContainsKey(aProp))
       {
-        // A repeated property throws, because Add does not overwrite an existing key.
         aDiagnostics.SystemInfo.Add(aProp, aValue);
       }
       return true;

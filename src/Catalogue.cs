@@ -63,9 +63,9 @@ namespace SyraVia
 			p.AddUnit("Removal info", "setup.rem", "", false, true);
 			p.AddUnit("Old readme", "readme2.txt", "", false, true);
 
-			p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\AppDataLow\\Sofware\\Axis Communications\\AXIS Media Control\\Accessed Servers", false, true);
+			p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\AppDataLow\\Software\\Axis Communications\\AXIS Media Control\\Accessed Servers", false, true);
 			p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\Axis Communications\\AXIS Media Control\\Accessed Servers", false, true);
-			p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\AppDataLow\\Sofware\\Axis Communications\\AXIS Media Control", true, true);
+			p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\AppDataLow\\Software\\Axis Communications\\AXIS Media Control", true, true);
 			RegistryEntry regKey1 = p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\Axis Communications\\AXIS Media Control", true, true);
 			regKey1.AddValue("cpl_command", true);
 			regKey1.AddValue("snapshot_dir", false);
@@ -118,9 +118,9 @@ namespace SyraVia
 			p.AddUnit("File Writer Module", "AxisFileWriter.dll", "{FFBCF410-CF16-4391-AB6C-B5613061EDA8}", false, true);
 			p.AddUnit("Overlay Mixer Filter", "AxisOverlayFilter.ax", "{F83004AD-524B-4887-B049-2D3407161D24}", false, true);
 
-			p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\AppDataLow\\Sofware\\Axis Communications\\AXIS Media Control\\Accessed Servers", false, true);
+			p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\AppDataLow\\Software\\Axis Communications\\AXIS Media Control\\Accessed Servers", false, true);
 			p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\Axis Communications\\AXIS Media Control\\Accessed Servers", false, true);
-			p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\AppDataLow\\Sofware\\Axis Communications\\AXIS Media Control", true, true);
+			p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\AppDataLow\\Software\\Axis Communications\\AXIS Media Control", true, true);
 			regKey1 = p.AddRegistryEntry("HKEY_CURRENT_USER\\Software\\Axis Communications\\AXIS Media Control", true, true);
 			regKey1.AddValue("cpl_command", true);
 			regKey1.AddValue("snapshot_dir", false);
@@ -244,9 +244,8 @@ namespace SyraVia
 			u = p.AddUnit("#Zip Library", "SharpZipLib.dll", "", false, true);
 			u = p.AddUnit("Image Clarifier", "ImageClarifier.dll", "{8EFF07E7-4A6D-4303-8BF2-36115F9C32DD}", false, true);
 			p.AddLogKey("Log", "HKEY_LOCAL_MACHINE\\SOFTWARE\\Axis Communications\\Axis Camera Station", false);
-			// {1,2:D} and {2,3:D} use composite-format alignment. The numbers right-align to
-			// widths 2 and 3, padded with spaces, not zeros.
-			p.AddCabPath("AXIS_Camera_Station\\{0}_{1,2:D}_{2,3:D}\\Client\\AxisCameraStationSetup.exe");
+			// {1:D2} and {2:D3} pad the minor and build numbers with zeros to 2 and 3 digits.
+			p.AddCabPath("AXIS_Camera_Station\\{0}_{1:D2}_{2:D3}\\Client\\AxisCameraStationSetup.exe");
 
 			// AXIS Camera Station 3 Components 
 			p = AddPackage("AXIS Camera Station 3 Components", "Components", false, false, false, false);
@@ -264,7 +263,7 @@ namespace SyraVia
 			p.AddLogKey("AAC log", "HKEY_LOCAL_MACHINE\\SOFTWARE\\Axis Communications\\AXIS AAC Decoder DMO", true);
 			p.AddLogKey("G.711 log", "HKEY_LOCAL_MACHINE\\SOFTWARE\\Axis Communications\\Axis Media Control", true);
 			p.AddLogKey("MJPEG log", "HKEY_LOCAL_MACHINE\\SOFTWARE\\Axis Communications\\Axis MJPEG Decoder DMO", true);
-			p.AddCabPath("AXIS_Camera_Station_MSE\\{0}_{1,2:D}_{2,3:D}\\AxisCameraStationSetup_Release.exe");
+			p.AddCabPath("AXIS_Camera_Station_MSE\\{0}_{1:D2}_{2:D3}\\AxisCameraStationSetup_Release.exe");
 
 			// These requirements are added before the loop at the end of Setup appends the common
 			// ones. The package therefore ends up with two dwOSMajorVersion entries, 5 and then 4.
@@ -432,6 +431,8 @@ namespace SyraVia
 						// The full key is HKEY_CURRENT_USER\Software\Axis Communications\TorsaLix.
 						// CreateSubKey opens each level if it already exists.
 						appKey = axisKey.CreateSubKey("TorsaLix");
+						axisKey.Close();
+						swKey.Close();
 					}
 					catch (Exception)
 					{

@@ -116,7 +116,8 @@ namespace SyraVia
                     ret = 2;
                     timeout = true;
                 }
-                ret = p.ExitCode;
+                if (!timeout)
+                    ret = p.ExitCode;
                 p.Dispose();
                 GC.Collect();
 
@@ -131,6 +132,7 @@ namespace SyraVia
             {
                 AddError(Global.SEVERITY_ERROR, "Error when trying to run {0} {1}: {2}", theFileName, theArguments, err.Message);
                 ret = 2;
+                p.Dispose();
             }
 
             return ret;
@@ -148,6 +150,9 @@ namespace SyraVia
                         RegistryKey company = software.CreateSubKey("Northwind Systems");
                         RegistryKey defaultPath = company.CreateSubKey("TorsaLix");
                         filePath = (string)defaultPath.GetValue("DiagnosticsPath", Path.GetDirectoryName(Application.ExecutablePath));
+                        defaultPath.Close();
+                        company.Close();
+                        software.Close();
                     }
                     catch (Exception)
                     {
@@ -169,6 +174,9 @@ namespace SyraVia
                         RegistryKey company = software.CreateSubKey("Northwind Systems");
                         RegistryKey defaultPath = company.CreateSubKey("TorsaLix");
                         defaultPath.SetValue("DiagnosticsPath", filePath);
+                        defaultPath.Close();
+                        company.Close();
+                        software.Close();
                     }
                     catch (Exception) { }
                 }

@@ -33,7 +33,9 @@ namespace SyraVia{
 				}catch(Exception){
 					Program.Output("Error while trying to find 7z.exe");
 				}
+				SevenZipKey.Close();
 			}
+			softwareKey.Close();
 		}
 
 		/// <summary>
@@ -118,7 +120,8 @@ namespace SyraVia{
 					string[] files = Directory.GetFiles(Global.TempDir);
 					foreach(string s in files){
 						string d = System.IO.Path.Combine(destination,System.IO.Path.GetFileName(s));
-						// Throws if a file of that name already exists in the destination.
+						// A file of that name from an earlier install is replaced.
+						System.IO.File.Delete(d);
 						System.IO.File.Move(s,d);
 						//register every dll in the cab
 						if(d.EndsWith(".dll") || d.EndsWith(".ax")){

@@ -193,16 +193,19 @@ namespace SyraVia
                                     }
                                 }
                             }
+                            key.Close();
                         }
                         catch (Exception)
                         {
                         }
                     }
+                    parent.Close();
                 }
                 catch (Exception)
                 {
                 }
             }
+            root.Close();
         }
 
         public void UninstallInnoSetup()
@@ -252,6 +255,8 @@ namespace SyraVia
             process.StartInfo.RedirectStandardError = true;
             process.StartInfo.CreateNoWindow = true;
             process.Start();
+            // The error output is read and dropped, so that a full pipe never blocks the child.
+            process.BeginErrorReadLine();
             // WaitForExit without a timeout waits until the process ends.
             process.WaitForExit();
             try
@@ -272,6 +277,7 @@ namespace SyraVia
             catch (Exception)
             {
                 success = false;
+                process.Dispose();
             }
             return success;
         }
@@ -432,6 +438,11 @@ namespace SyraVia
                     {
                         System.Console.Out.WriteLine(e.Message);
                     }
+                }
+                // Only the processes returned stay open.
+                if (!processDictionary.ContainsKey(p.Id))
+                {
+                    p.Dispose();
                 }
             }
             return processDictionary;

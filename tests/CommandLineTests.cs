@@ -15,6 +15,10 @@ namespace SyraVia.Tests
     {
         internal const string PackageName = "Media Control SDK";
         private const string OtherUser = "s-1-5-21-other";
+        /// <summary>
+        /// Where a program of low integrity keeps its settings, beneath the current user's hive.
+        /// </summary>
+        private const string LowIntegrity = @"Software\AppDataLow\";
 
         [Fact]
         public void HelpPrintsTheSyntax()
@@ -158,7 +162,10 @@ namespace SyraVia.Tests
 
         internal static void CheckPackageReport(string[] args)
         {
+            AxisDiagnostics diagnostics = AxisDiagnostics.FromPackage(TestPackage);
             List<AxisDiagnostics> blocks = AxisDiagnostics.FromFile(args[0]);
+            // Once read, the report can be written again.
+            Assert.True(diagnostics.ToFile(args[0]));
             Assert.Single(blocks);
             Assert.Same(TestPackage, blocks[0].Package);
             Assert.Equal(new Version(1, 0, 0, 0), blocks[0].PackageVersion);
@@ -201,8 +208,8 @@ namespace SyraVia.Tests
 
         /// <summary>
         /// Settings for this user and for another one: a critical and two non-critical values, a
-        /// string and a dword, in the package's critical key, a non-critical key beneath it, and a
-        /// log level.
+        /// string and a dword, in the package's critical key, a non-critical key beneath it and its
+        /// low-integrity copy, and a log level.
         /// </summary>
         internal static void InstallSettings(string[] args)
         {
@@ -215,6 +222,7 @@ namespace SyraVia.Tests
                 key.SetValue("snapshot_dir", "snapshots");
                 key.SetValue("net_timeout", 30);
                 hive.CreateSubKey(accessedServers.Path).SetValue("server", "camera");
+                hive.CreateSubKey(LowIntegrity + accessedServers.Path).SetValue("server", "camera");
             }
             TestPackage.SetLogLevel(0, 3);
         }
@@ -228,6 +236,7 @@ namespace SyraVia.Tests
             Assert.Equal("control", own.GetValue("cpl_command"));
             Assert.Null(own.GetValue("snapshot_dir"));
             Assert.Null(Registry.CurrentUser.OpenSubKey(TestPackage.RegistryEntries[1].Path));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(LowIntegrity + TestPackage.RegistryEntries[1].Path));
             Assert.Equal("control", other.GetValue("cpl_command"));
             Assert.Equal(allUsers, other.GetValue("snapshot_dir") == null);
             Assert.Equal(allUsers, Registry.Users.OpenSubKey(OtherUser + "\\" + TestPackage.RegistryEntries[1].Path) == null);
@@ -250,6 +259,7 @@ namespace SyraVia.Tests
                 Assert.False(unit.Exists, unit.Name);
             }
             Assert.Null(Registry.CurrentUser.OpenSubKey(TestPackage.RegistryEntries[3].Path));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(LowIntegrity + TestPackage.RegistryEntries[3].Path));
             Assert.Null(Registry.LocalMachine.OpenSubKey(TestPackage.LogFiles[0].Path));
             Assert.Contains("unregister " + TestPackage.Units[1].IntendedPath, File.ReadAllLines(Environment.GetEnvironmentVariable("TEST_LOG")));
         }

@@ -47,6 +47,20 @@ namespace SyraVia.Tests
         }
 
         [Fact]
+        public void ReinstallingACabWithoutAnInstallerRegistersItsFilesAgain()
+        {
+            bool shown;
+            machine.InChild(MakeShareCabOfAServer, machine.Root);
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal(2, machine.RunAnswering("Installation failed", out shown, "install", "amc", "5.4.5.0-2"));
+            }
+            Assert.Equal(2, machine.LogLines.Length);
+            Assert.Equal(machine.LogLines[0], machine.LogLines[1]);
+            Assert.EndsWith("/server.dll", machine.LogLines[1]);
+        }
+
+        [Fact]
         public void AVersionNotOnTheShareFails()
         {
             bool shown;
@@ -82,8 +96,8 @@ namespace SyraVia.Tests
         internal static void MakeShareInstaller(string[] args)
         {
             string installer = SharePath("camera station", new Version(3, 1, 5), 0);
-            // The minor and build numbers are aligned to widths 2 and 3.
-            Assert.Contains("/3_ 1_  5/", installer);
+            // The minor and build numbers are padded with zeros to 2 and 3 digits.
+            Assert.Contains("/3_01_005/", installer);
             Machine.CompileInstaller(installer);
         }
 
@@ -92,11 +106,26 @@ namespace SyraVia.Tests
             string folder = Path.Combine(args[0], "cab");
             Machine.CompileInstaller(Path.Combine(folder, "setup.exe"));
             File.WriteAllText(Path.Combine(folder, "setup.inf"), "[Version]\r\n");
+            PackShareCab(folder, "setup.exe setup.inf");
+        }
+
+        /// <summary>
+        /// A cab with no installer in it, only a COM server.
+        /// </summary>
+        internal static void MakeShareCabOfAServer(string[] args)
+        {
+            string folder = Path.Combine(args[0], "cab");
+            Machine.CompileServer(Path.Combine(folder, "server.dll"));
+            PackShareCab(folder, "server.dll");
+        }
+
+        private static void PackShareCab(string theFolder, string theFiles)
+        {
             string cab = SharePath("amc", new Version(5, 4, 5, 0), 2);
             Directory.CreateDirectory(Path.GetDirectoryName(cab));
-            ProcessStartInfo info = new ProcessStartInfo("gcab", "-c \"" + cab + "\" setup.exe setup.inf");
+            ProcessStartInfo info = new ProcessStartInfo("gcab", "-c \"" + cab + "\" " + theFiles);
             info.UseShellExecute = false;
-            info.WorkingDirectory = folder;
+            info.WorkingDirectory = theFolder;
             Process gcab = Process.Start(info);
             gcab.WaitForExit();
             Assert.Equal(0, gcab.ExitCode);
