@@ -264,7 +264,7 @@ namespace SyraVia
       }
       catch (IOException anErr)
       {
-        Global.AddError(0, "Error while trying to find header in file {0}: {1}", theFileName, anErr.Message);
+        Global.AddError(Global.SEVERITY_NONE, "Error while trying to find header in file {0}: {1}", theFileName, anErr.Message);
       }
 
       return new Version(0, 0, 0, 0);
@@ -561,7 +561,7 @@ namespace SyraVia
         {
           aSystemContainer.Dispose();
         }
-        Global.AddError(2, "Failed to collect system information: {0}", anEx.Message);
+        Global.AddError(Global.SEVERITY_WARNING, "Failed to collect system information: {0}", anEx.Message);
       }
 
       return aDictionary;

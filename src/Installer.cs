@@ -64,7 +64,7 @@ namespace SyraVia{
 				count++;
 			}
 			if(cabPath.Length <= 0){
-				Global.AddError(3, "Unable to find {0} version {1}{2}", thePackage.Name, theVersion, theBuild>0 ? " build " + theBuild : "");
+				Global.AddError(Global.SEVERITY_ERROR, "Unable to find {0} version {1}{2}", thePackage.Name, theVersion, theBuild>0 ? " build " + theBuild : "");
 				return false;
 			}
 			// Installers that are already runnable are launched directly with a 15-minute limit.
@@ -113,7 +113,7 @@ namespace SyraVia{
 				} else { //unable to find an install.bat (setup.exe)
 					//put everything in "temp" into a directory with a reasonable name
 					string destination = Path.Combine(Global.InstallDir, thePackage.Name.Replace(' ', '_') + "_" + theVersion.ToString().Replace('.', '_').Replace(',', '_'));				
-					Global.AddError(2, "Unable to find installer, registering files in {0}", destination);
+					Global.AddError(Global.SEVERITY_WARNING, "Unable to find installer, registering files in {0}", destination);
 					if(!Directory.Exists(destination)){
 						Directory.CreateDirectory(destination);
 					}
@@ -130,7 +130,7 @@ namespace SyraVia{
 					}
 				}
 			} else {
-				Global.AddError(3, "Failed to unpack {0}",cabPath);
+				Global.AddError(Global.SEVERITY_ERROR, "Failed to unpack {0}",cabPath);
 			}
 
 

@@ -153,7 +153,7 @@ namespace SyraVia
             else
             {
                 // Without arguments only the master instance opens a window; any other instance
-                // posts message 1026 to the master and exits with 0.
+                // posts WM_AD_ACTIVATE to the master and exits with 0.
                 if (Global.IsMaster)
                 {
                     Application.EnableVisualStyles();
@@ -163,7 +163,7 @@ namespace SyraVia
                 }
                 else
                 {
-                    Global.PostToMaster(1026, 0, 0);
+                    Global.PostToMaster(Global.WM_AD_ACTIVATE, 0, 0);
                 }
                 return 0;
             }
@@ -255,8 +255,8 @@ namespace SyraVia
         }
 
         /// <summary>
-        /// In a non-master instance the path is left in Global.TransferString before message 1025
-        /// is posted, so the master can read it. This instance then returns 0 without waiting.
+        /// In a non-master instance the path is left in Global.TransferString before WM_AD_OPEN is
+        /// posted, so the master can read it. This instance then returns 0 without waiting.
         /// </summary>
         private static int OpenFile(string theFile)
         {
@@ -270,7 +270,7 @@ namespace SyraVia
             else
             {
                 Global.TransferString = theFile;
-                Global.PostToMaster(1025, 0, 0);
+                Global.PostToMaster(Global.WM_AD_OPEN, 0, 0);
             }
             return 0;
         }

@@ -338,7 +338,7 @@ namespace SyraVia
             }
             catch (Exception e)
             {
-                Global.AddError(3, "Error while trying to retrieve int value of {0} from {1}: {2}", theValueName, keyPath, e.Message);
+                Global.AddError(Global.SEVERITY_ERROR, "Error while trying to retrieve int value of {0} from {1}: {2}", theValueName, keyPath, e.Message);
                 return 0;
             }
         }
@@ -352,7 +352,7 @@ namespace SyraVia
             }
             catch (Exception e )
             {
-                Global.AddError(3, "Error while trying to retrieve int value of {0} from {1}: {2}",theValueName, keyPath, e.Message);
+                Global.AddError(Global.SEVERITY_ERROR, "Error while trying to retrieve int value of {0} from {1}: {2}",theValueName, keyPath, e.Message);
                 return theDefaultValue;
             }
         }
@@ -365,7 +365,7 @@ namespace SyraVia
             }
             catch (Exception e)
             {
-                Global.AddError(0, e.Message);
+                Global.AddError(Global.SEVERITY_NONE, e.Message);
                 return null;
             }
         }
