@@ -135,7 +135,6 @@ namespace SyraVia{
 			if (CLSID != Guid.Empty && Catalogue.ApplicationKey != null) {
 				Microsoft.Win32.RegistryKey compKey = Catalogue.ApplicationKey.CreateSubKey(CLSID.ToString("B"));
 				String val = "";
-				compKey.GetValueNames();
 				foreach (string keyName in compKey.GetValueNames()) {
 					val = (string)compKey.GetValue(keyName, "");
 					//add any paths that are not known yet

@@ -633,8 +633,7 @@ namespace SyraVia
 
     private static bool AddSystemPropertyFromString(AxisDiagnostics aDiagnostics, string aLine)
     {
-      int anInd;
-      anInd = aLine.IndexOf("=");
+      int anInd = aLine.IndexOf("=");
       // A line with no "=", or one that starts with "=", has no property name and is rejected.
       if (anInd < 1)
       {

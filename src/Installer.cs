@@ -146,13 +146,10 @@ namespace SyraVia{
 					return false;
 				}
 			}
-			bool ret=true;
 			string destination = AddCitationMarks(theDestination);
 			string file = AddCitationMarks(theFile);
 			// "-o" must be joined directly to the quoted path for 7-Zip to accept it.
-			ret = Global.RunProcess(unpackerPath, "x " + file + " -y -o" + destination, 20000) == 0;
-			
-			return ret;
+			return Global.RunProcess(unpackerPath, "x " + file + " -y -o" + destination, 20000) == 0;
 		}
 
 		/// <summary>

@@ -512,8 +512,7 @@ namespace SyraVia
                 {
                     version = " version " + CurrentVersion.ToString();
                 }
-                string returnString = Name + version + " installed at " + IntendedPath;
-                return returnString;
+                return Name + version + " installed at " + IntendedPath;
             }                
         }
 
@@ -656,8 +655,7 @@ namespace SyraVia
                     if (enable)
                     {
                         // Make sure log file folder exists
-                        string logFilePath = "";
-                        logFilePath = GetLogFile(i);
+                        string logFilePath = GetLogFile(i);
                         if (logFilePath.Length == 0)
                         {
                             DirectoryInfo logFolder = CreateDefaultLogDirectory();

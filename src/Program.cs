@@ -192,8 +192,7 @@ namespace SyraVia
         {
             // Quotes are removed before the whitespace, so leading or trailing spaces inside the
             // quotes are also dropped.
-            string path = thePath.Trim(new char[] {'"'}).Trim();
-            return path;
+            return thePath.Trim(new char[] {'"'}).Trim();
         }
 
         private static int Remove(string theName)

@@ -28,15 +28,13 @@ namespace SyraVia
       // A new dynamic type is built on every call, so each path gets its own P/Invoke binding to
       // that DLL.
       CreateDllRegType(thePath);
-      bool aResult = InternalRegServer(false);
-      return aResult;
+      return InternalRegServer(false);
     }
 
     public bool BindingUnRegister(string thePath)
     {
       CreateDllRegType(thePath);
-      bool aResult = InternalRegServer(true);
-      return aResult;
+      return InternalRegServer(true);
     }
 
     ///<summary>
@@ -57,7 +55,7 @@ namespace SyraVia
         // These are static P/Invoke methods, so the instance passed in is not used by the call.
         aResult = (int)customType.InvokeMember(aMethodName,
           BindingFlags.InvokeMethod,
-          null, Activator.CreateInstance(customType), null);
+          null, anObject, null);
       }
       catch (TargetInvocationException)
       {

@@ -308,8 +308,7 @@ namespace SyraVia
             else
             {
                 builder.Append("dword:");
-                int i = (int)value;
-                builder.Append(i.ToString("X8"));
+                builder.Append(((int)value).ToString("X8"));
             }
             return builder.ToString();
         }
