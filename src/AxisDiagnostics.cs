@@ -609,17 +609,17 @@ namespace SyraVia
           aCounter++;
           // The CLSID is part of the key, so filters that share a name stay separate. Example:
           // "Filters.Foo_{clsid}_Version".
-          string anInptString = "Filters." + aName + "_" + aCLSID;
-          theProgressWindow.Update("Filter: " + anInptString);
+          string aFilterKey = "Filters." + aName + "_" + aCLSID;
+          theProgressWindow.Update("Filter: " + aFilterKey);
           // The first entry wins for a duplicate key, which avoids the exception Dictionary.Add
           // would throw.
-          if (aFileVersion.Length > 0 && !theDictionary.ContainsKey(anInptString + "_Version"))
+          if (aFileVersion.Length > 0 && !theDictionary.ContainsKey(aFilterKey + "_Version"))
           {
-            theDictionary.Add(anInptString + "_Version", aFileVersion);
+            theDictionary.Add(aFilterKey + "_Version", aFileVersion);
           }
-          if (aMerit.Length > 0 && !theDictionary.ContainsKey(anInptString + "_Merit"))
+          if (aMerit.Length > 0 && !theDictionary.ContainsKey(aFilterKey + "_Merit"))
           {
-            theDictionary.Add(anInptString + "_Merit", aMerit);
+            theDictionary.Add(aFilterKey + "_Merit", aMerit);
           }
         }
         aMerit = "";
