@@ -363,14 +363,15 @@ namespace SyraVia
         {
             try
             {
-                StreamWriter aWriter = new StreamWriter(theFileName);
-                aWriter.Write(AxisDiagnostics.Header);
-                IList<Package> aPackages = Catalogue.Packages;
-                for (int i = 0; i < aPackages.Count; i++)
+                using (StreamWriter aWriter = new StreamWriter(theFileName))
                 {
-                    aWriter.Write(AxisDiagnostics.FromPackage(aPackages[i]).ToString(includeSystemInfo && i == aPackages.Count - 1));
+                    aWriter.Write(AxisDiagnostics.Header);
+                    IList<Package> aPackages = Catalogue.Packages;
+                    for (int i = 0; i < aPackages.Count; i++)
+                    {
+                        aWriter.Write(AxisDiagnostics.FromPackage(aPackages[i]).ToString(includeSystemInfo && i == aPackages.Count - 1));
+                    }
                 }
-                aWriter.Close();
             }
             catch (IOException)
             {
